@@ -444,7 +444,7 @@ namespace EzFlash
 				outframe[4]++;
 				count--;
 			}
-			if ((count & offset) != 0)
+			if ((count * offset) != 0)
 			{
 				Array.Copy(inframe, offset, inframe, 0, count);	// Keep the unsent inframe bytes	
 			}
