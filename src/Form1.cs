@@ -5,6 +5,7 @@ using System.Windows.Forms;
 using System.Threading;
 using System.Runtime;
 using System.Runtime.CompilerServices;
+using System.IO;
 using System.IO.Ports;
 using System.Drawing;
 namespace EzFlash
@@ -188,6 +189,127 @@ namespace EzFlash
 			{
 				this.InputFileBox.Text = this.openFileDialog.FileName;
 			}
+		}
+		private unsafe void UploadButton_Click(object sender, EventArgs e)
+		{
+			string[] lines;
+			byte[] inframe = new byte[256];
+			byte[] outframe = new byte[70];
+			ushort addrhi = 0;
+			ushort addrlo;
+			byte type;
+			byte count;
+			if (this.InputFileBox.Text.Length == 0 || this.cportBox.Text.Length == 0)
+			{
+				this.Info("Choose a hex file and a port first\r\n");
+				return;
+			}
+			try
+			{
+				lines = File.ReadAllLines(this.InputFileBox.Text);
+			}
+			catch (Exception ex)
+			{
+				this.Info("Cannot read " + this.InputFileBox.Text + ": " + ex.Message + "\r\n");
+				return;
+			}
+			try
+			{
+				this.serialPort.PortName = this.cportBox.Text;
+				this.serialPort.Open();
+			}
+			catch (Exception ex)
+			{
+				this.Info("Cannot open " + this.cportBox.Text + ": " + ex.Message + "\r\n");
+				return;
+			}
+			this.progressBar.Maximum = lines.Length;
+			try
+			{
+				for (int n = 0; n < lines.Length; n++)
+				{
+					this.progressBar.Value = n + 1;
+					if (this.RecordParsing(lines[n], &type, &addrlo, &count, inframe) == 0)
+					{
+						this.Info(string.Format("line {0}: error {1}\r\n", n + 1, this.errno));
+						return;
+					}
+					if (type == 1)
+					{
+						break;
+					}
+					if (type == 4)
+					{
+						addrhi = (ushort)(inframe[0] << 8 | inframe[1]);
+					}
+					int left = (type == 0) ? count : 0;
+					while (left != 0)
+					{
+						int rest = this.FormatFrame(addrhi, addrlo, left, inframe, outframe);
+						if (rest == left && outframe[0] != 0)
+						{
+							if (!this.UploadFrame(outframe))
+							{
+								return;
+							}
+							outframe[0] = 0;
+						}
+						else
+						{
+							addrlo = (ushort)(addrlo + left - rest);
+							left = rest;
+						}
+					}
+				}
+				if (outframe[0] != 0 && !this.UploadFrame(outframe))
+				{
+					return;
+				}
+				if (this.appvector != null && this.appvector.Length != 0)
+				{
+					for (int i = 0; i < outframe.Length; i++)
+					{
+						outframe[i] = 255;
+					}
+					outframe[0] = 4;
+					outframe[1] = 0;
+					outframe[2] = 15;
+					outframe[3] = 64;
+					outframe[4] = 0;
+					if (!this.UploadFrame(outframe))
+					{
+						return;
+					}
+				}
+				this.Info("\r\nUpload done\r\n");
+			}
+			finally
+			{
+				this.serialPort.Close();
+			}
+		}
+		private bool UploadFrame(byte[] outframe)
+		{
+			int answer = -1;
+			if (this.AlterVector(outframe) == 0)
+			{
+				return true;
+			}
+			try
+			{
+				this.SendFrame(outframe);
+				answer = this.serialPort.ReadByte();
+			}
+			catch (TimeoutException)
+			{
+			}
+			if (answer != 'K')
+			{
+				this.Info(string.Format("\r\nrow {0:X2}{1:X2}{2:X2} not written, no K from the bootloader\r\n", outframe[1], outframe[2], outframe[3]));
+				return false;
+			}
+			this.NoDebugInfo(".");
+			return true;
 		}
 		private int AlterVector(byte[] outframe)
 		{
