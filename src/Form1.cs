@@ -514,7 +514,6 @@ namespace EzFlash
 					}
 					else
 					{
-						outframe[0] = 0;
 						result = 0;
 					}
 				}

@@ -116,6 +116,7 @@ namespace EzFlash.Tests
 			}
 			string[] rows = Stop(bootloader);
 			Assert.DoesNotContain(rows, row => row.StartsWith("00F0"));
+			Assert.Contains("008000: " + string.Concat(Enumerable.Repeat("FF ", 14)) + "E4 3F FF 1F", rows);
 			Assert.StartsWith("000F40:", rows.Last());
 		}
 
