@@ -327,6 +327,7 @@ namespace EzFlash
 				if (addr == 3904)
 				{
 					if (outframe[4] > 56) result=0; 
+					else if (this.appvector == null || this.appvector.Length == 0) result = 1;
                     else 
                     {
 					    Array.Copy(this.appvector, 0, outframe, 61, 8);

@@ -121,6 +121,22 @@ namespace EzFlash.Tests
 		}
 
 		[Fact]
+		public void UploadWritesTheVectorRowOfAFileWithoutRowZero()
+		{
+			string[] hex = { ":021E8000AABBFB", Firmware[7] };
+			Process bootloader = StartBootloader(out string port);
+			using (Form1 form = new Form1())
+			{
+				Assert.EndsWith("Upload done\r\n", Upload(form, port, hex));
+				Upload(form, port, Firmware);
+				Assert.EndsWith("Upload done\r\n", Upload(form, port, hex));
+			}
+			string[] rows = Stop(bootloader);
+			Assert.Equal("000F40: AA BB", rows.First());
+			Assert.Equal("000F40: AA BB", rows.Last());
+		}
+
+		[Fact]
 		public void UploadStopsAtABadLineAndSendsNothing()
 		{
 			Process bootloader = StartBootloader(out string port);
