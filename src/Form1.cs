@@ -1,10 +1,7 @@
 using System;
-using System.Runtime.InteropServices;
 using System.ComponentModel;
 using System.Windows.Forms;
 using System.Threading;
-using System.Runtime;
-using System.Runtime.CompilerServices;
 using System.IO;
 using System.IO.Ports;
 using System.Drawing;
@@ -484,7 +481,7 @@ namespace EzFlash
 			}
 			return result;
 		}
-		private byte hex2bin([MarshalAs(UnmanagedType.U2)] char c)
+		private byte hex2bin(char c)
 		{
 			byte n = (byte)((char)c - '0');
 			if (n > 9)
@@ -602,7 +599,7 @@ namespace EzFlash
 		}
 
         #region OverRideDispose
-		protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+		protected override void Dispose(bool disposing)
 		{
 			if (disposing)
 			{
