@@ -174,7 +174,7 @@ namespace EzFlash
 		private void InitPort()
 		{
 			string[] ports = SerialPort.GetPortNames();
-            foreach ( string port in ports ) this.cportBox.Items.Add( port.ToString());
+            foreach ( string port in ports ) this.cportBox.Items.Add( port);
 			if (this.cportBox.Items.Count > 0)
 			{
 				this.cportBox.SelectedIndex = 0;
@@ -310,7 +310,7 @@ namespace EzFlash
 		}
 		private int AlterVector(byte[] outframe)
 		{
-			int addr = (int) outframe[1] << 16 | (int) outframe[2] << 8 | (int) outframe[3];
+			int addr = outframe[1] << 16 | outframe[2] << 8 | outframe[3];
 			int result;
 			if (addr == 0)
 			{
@@ -351,7 +351,7 @@ namespace EzFlash
 		private void SendFrame(byte[] frame)
 		{
 			byte cks = 0;
-			int len = (int) frame[0];
+			int len = frame[0];
 			int i = 1;
 			do
 			{
@@ -431,7 +431,7 @@ namespace EzFlash
 				}
 				else
 				{
-					c = (byte)((int)this.hex2bin(str[idx]) << 4 | (int)this.hex2bin(str[idx + 1]));
+					c = (byte)(this.hex2bin(str[idx]) << 4 | this.hex2bin(str[idx + 1]));
 					idx += 2;
 					cks += c;
 					*count = c;
@@ -442,30 +442,30 @@ namespace EzFlash
 					}
 					else
 					{
-						c = (byte)((int)this.hex2bin(str[idx]) << 4 | (int)this.hex2bin(str[idx + 1]));
+						c = (byte)(this.hex2bin(str[idx]) << 4 | this.hex2bin(str[idx + 1]));
 						idx += 2;
 						cks += c;
-						*address = (ushort)c;
-						c = (byte)((int)this.hex2bin(str[idx]) << 4 | (int)this.hex2bin(str[idx + 1]));
+						*address = c;
+						c = (byte)(this.hex2bin(str[idx]) << 4 | this.hex2bin(str[idx + 1]));
 						idx += 2;
 						cks += c;
-						*address = (ushort)(*address << 8 | (int)c);
-						c = (byte)((int)this.hex2bin(str[idx]) << 4 | (int)this.hex2bin(str[idx + 1]));
+						*address = (ushort)(*address << 8 | c);
+						c = (byte)(this.hex2bin(str[idx]) << 4 | this.hex2bin(str[idx + 1]));
 						idx += 2;
 						cks += c;
 						*type = c;
 						int i = 0;
-						int cnt = (int)(*count);
+						int cnt = *count;
 						while (cnt > 0)
 						{
-							c = (byte)((int)this.hex2bin(str[idx]) << 4 | (int)this.hex2bin(str[idx + 1]));
+							c = (byte)(this.hex2bin(str[idx]) << 4 | this.hex2bin(str[idx + 1]));
 							idx += 2;
 							cks += c;
 							buff[i] = c;
 							i++;
 							cnt--;
 						}
-						c = (byte)((int)this.hex2bin(str[idx]) << 4 | (int)this.hex2bin(str[idx + 1]));
+						c = (byte)(this.hex2bin(str[idx]) << 4 | this.hex2bin(str[idx + 1]));
 						cks += c;
 						if (cks != 0)
 						{
@@ -483,7 +483,7 @@ namespace EzFlash
 		}
 		private byte hex2bin(char c)
 		{
-			byte n = (byte)((char)c - '0');
+			byte n = (byte)(c - '0');
 			if (n > 9)
 			{
 				n = (byte)(n - 7);
@@ -520,18 +520,18 @@ namespace EzFlash
 		}
 		private int FormatCodeFrame(ushort addrhi, ushort addrlo, int count, byte[] inframe, byte[] outframe)
 		{
-			int addr = (int) addrhi << 16 | (int) addrlo;
+			int addr = addrhi << 16 | addrlo;
 			int cnt;
 			if (outframe[0] != 0)
 			{
 				if ((addr / 2 & -32) != this.flashrow)
 				{
-					int i = (int) (outframe[0] - 4) % 8;
+					int i = (outframe[0] - 4) % 8;
 					if (i != 0)
 					{
 						i = 8 - i;
-						outframe[0] = (byte)((int)outframe[0] + i);
-						outframe[4] = (byte)((int)outframe[4] + i);
+						outframe[0] = (byte)(outframe[0] + i);
+						outframe[4] = (byte)(outframe[4] + i);
 					}
 					cnt = count;
 					return cnt;
@@ -549,10 +549,10 @@ namespace EzFlash
 				outframe[2] = (byte)(this.flashrow >> 8);
 				outframe[3] = (byte)this.flashrow;
 			}
-			int offset = (int)(addrlo & 63);
+			int offset = addrlo & 63;
 			outframe[0] = (byte)(offset + 4);
 			outframe[4] = (byte)offset;
-			int j = (int)(outframe[0] + 1);
+			int j = outframe[0] + 1;
 			offset = 0;
 			while (outframe[0] < 68 && count != 0)
 			{
@@ -573,7 +573,7 @@ namespace EzFlash
 		}
 		private int FormatDataFrame(ushort addrhi, ushort addrlo, int count, byte[] inframe, byte[] outframe)
 		{
-			int addr = (int) addrhi << 16 | (int) addrlo;
+			int addr = addrhi << 16 | addrlo;
 			int cnt;
 			if (outframe[0] != 0)
 			{
