@@ -68,18 +68,13 @@ namespace EzFlash
 		{
 			if (components != null)
 			{
-				IDisposable disposable = components;
-				if (disposable != null)
-				{
-					disposable.Dispose();
-				}
+				components.Dispose();
 			}
 		}
 		private void InitializeComponent()
 		{
-			ComponentResourceManager resources = null;
 			this.components = new Container();
-			resources = new ComponentResourceManager(typeof(Form1));
+			ComponentResourceManager resources = new ComponentResourceManager(typeof(Form1));
 			this.openFileDialog = new OpenFileDialog();
 			this.BrowseButton = new Button();
 			this.InfoBox = new TextBox();
@@ -488,8 +483,7 @@ namespace EzFlash
 			{
 				n = (byte)(n - 7);
 			}
-			byte result = n;
-			return result;
+			return n;
 		}
 		private int FormatFrame(ushort addrhi, ushort addrlo, int count, byte[] inframe, byte[] outframe)
 		{
@@ -521,7 +515,6 @@ namespace EzFlash
 		private int FormatCodeFrame(ushort addrhi, ushort addrlo, int count, byte[] inframe, byte[] outframe)
 		{
 			int addr = addrhi << 16 | addrlo;
-			int cnt;
 			if (outframe[0] != 0)
 			{
 				if ((addr / 2 & -32) != this.flashrow)
@@ -533,8 +526,7 @@ namespace EzFlash
 						outframe[0] = (byte)(outframe[0] + i);
 						outframe[4] = (byte)(outframe[4] + i);
 					}
-					cnt = count;
-					return cnt;
+					return count;
                 }
 			}
 			else
@@ -567,9 +559,7 @@ namespace EzFlash
 			{
 				Array.Copy(inframe, offset, inframe, 0, count);	// Keep the unsent inframe bytes	
 			}
-			cnt = count;
-            
-			return cnt;
+			return count;
 		}
 		private int FormatDataFrame(ushort addrhi, ushort addrlo, int count, byte[] inframe, byte[] outframe)
 		{
